@@ -71,10 +71,11 @@ internal static class Setup {
         return r;
     }
     private static string Safe(string root, string name) {
-        string baseDir = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        string baseDir = Path.GetFullPath(root).TrimEnd('\\') + Path.DirectorySeparatorChar;
         string p = Path.GetFullPath(Path.Combine(baseDir, name));
-        // The trailing backslash on baseDir stops a sibling such as "C:\AppX" from passing as
-        // inside "C:\App". Rooted names are refused even if they resolve inside.
+        // The trailing separator on baseDir (the backslash on Windows, '/' as GetFullPath returns
+        // it under Mono) stops a sibling such as "C:\AppX" from passing as inside "C:\App".
+        // Rooted names are refused even if they resolve inside.
         if (Path.IsPathRooted(name) || !p.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("安装文件路径无效。");
         return p;
     }
@@ -183,9 +184,9 @@ internal static class Setup {
     private static void MakeShortcut(string folder, string root) {
         // A missing special folder, returned as an empty string, skips that shortcut instead of
         // failing the install.
-        if (string.IsNullOrEmpty(folder)) return; Directory.CreateDirectory(folder); dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+        if (string.IsNullOrEmpty(folder)) return; Directory.CreateDirectory(folder); dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic link = shell.CreateShortcut(Path.Combine(folder, "RALVANEX 登录器.lnk"));
-        link.TargetPath = Path.Combine(root, "Cranberry.Launcher.exe"); link.WorkingDirectory = root; link.Arguments = "--profile \"" + Path.Combine(root, "launcher.json") + "\""; link.IconLocation = link.TargetPath + ",0"; link.Description = Product; link.Save(); Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell);
+        link.TargetPath = Path.Combine(root, "Cranberry.Launcher.exe"); link.WorkingDirectory = root; link.Arguments = "--profile \"" + Path.Combine(root, "launcher.json") + "\""; link.IconLocation = link.TargetPath + ",0"; link.Description = Product; link.Save(); if (Marshal.IsComObject(link)) { Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell); }
     }
     private sealed class InstallInfo { public string directory { get; set; } public List<Entry> files { get; set; } }
     private static void Uninstall(string directory) {
@@ -203,7 +204,7 @@ internal static class Setup {
         if (registry) using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegPath)) if (key != null && string.Equals(key.GetValue("InstallLocation") as string, root, StringComparison.OrdinalIgnoreCase)) { key.Close(); Registry.CurrentUser.DeleteSubKeyTree(RegPath, false); }
         if (shortcuts) foreach (string folder in new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.GetFolderPath(Environment.SpecialFolder.Programs) }) {
             string link = Path.Combine(folder, "RALVANEX 登录器.lnk"); if (!File.Exists(link)) continue;
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); dynamic l = shell.CreateShortcut(link); string target = l.TargetPath; Marshal.FinalReleaseComObject(l); Marshal.FinalReleaseComObject(shell);
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); dynamic l = shell.CreateShortcut(link); string target = l.TargetPath; if (Marshal.IsComObject(l)) { Marshal.FinalReleaseComObject(l); Marshal.FinalReleaseComObject(shell); }
             // Only shortcuts whose target is this root's launcher are deleted.
             if (string.Equals(target, Path.Combine(root, "Cranberry.Launcher.exe"), StringComparison.OrdinalIgnoreCase)) File.Delete(link);
         }
