@@ -24,13 +24,13 @@ public sealed class SetupTests : IDisposable {
     public void Dispose() { Directory.Delete(temp, true); }
 
     Process Start(string file, string args, string winver = null) {
-        var psi = new ProcessStartInfo(file == "xdotool" ? file : "mono", file == "xdotool" ? args : "\"" + file + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = file == "xdotool" };
+        var psi = new ProcessStartInfo("mono", Q(file) + " " + args) { UseShellExecute = false };
         psi.EnvironmentVariables["HOME"] = Home; psi.EnvironmentVariables["TMPDIR"] = Path.Combine(temp, "tmp"); psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Bin, "winver.so"); if (winver != null) psi.EnvironmentVariables["WINDOWS_VERSION"] = winver;
         return Process.Start(psi);
     }
     int Run(string args, string exe = null, string winver = null) { using (var p = Start(exe ?? Exe, args, winver)) { Assert.True(p.WaitForExit(60000)); return p.ExitCode; } }
-    string XDo(string args) { using (var p = Start("xdotool", args)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); } }
+    static string XDo(string args) { using (var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); } }
     static string Q(string s) { return "\"" + s + "\""; }
     static string[] Files(string dir) { return Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Select(f => f.Substring(dir.Length)).OrderBy(f => f, StringComparer.Ordinal).ToArray(); }
 
