@@ -204,7 +204,7 @@ internal static class Setup {
         if (registry) using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegPath)) if (key != null && string.Equals(key.GetValue("InstallLocation") as string, root, StringComparison.OrdinalIgnoreCase)) { key.Close(); Registry.CurrentUser.DeleteSubKeyTree(RegPath, false); }
         if (shortcuts) foreach (string folder in new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.GetFolderPath(Environment.SpecialFolder.Programs) }) {
             string link = Path.Combine(folder, "RALVANEX 登录器.lnk"); if (!File.Exists(link)) continue;
-            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); dynamic l = shell.CreateShortcut(link); string target = l.TargetPath; if (Marshal.IsComObject(l)) { Marshal.FinalReleaseComObject(l); Marshal.FinalReleaseComObject(shell); }
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); dynamic shortcut = shell.CreateShortcut(link); string target = shortcut.TargetPath; if (Marshal.IsComObject(shortcut)) { Marshal.FinalReleaseComObject(shortcut); Marshal.FinalReleaseComObject(shell); }
             // Only shortcuts whose target is this root's launcher are deleted.
             if (string.Equals(target, Path.Combine(root, "Cranberry.Launcher.exe"), StringComparison.OrdinalIgnoreCase)) File.Delete(link);
         }

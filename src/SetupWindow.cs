@@ -27,7 +27,7 @@ internal sealed class SetupWindow : Form
         ForeColor = Color.FromArgb(236, 220, 215);
         Font = new Font("Microsoft YaHei UI", 9f);
         // Without the embedded icon resource the default form icon stays.
-        using (Stream images = Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher.ico")) { if (images != null) Icon = new Icon(images); }
+        using (Stream icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher.ico")) { if (icon != null) Icon = new Icon(icon); }
 
         AddLabel("RALVANEX", 28, 24, 550, 52, 26f, Color.FromArgb(229, 150, 129));
         AddLabel("生存竞技启动器  /  正式版 76", 30, 82, 550, 30, 12f, ForeColor);
