@@ -98,7 +98,7 @@ internal static class Setup {
             payload.Position = 0;
             using (var zip = new ZipArchive(payload, ZipArchiveMode.Read)) {
                 List<Entry> entries;
-                using (var reader = new StreamReader(zip.GetEntry("package-manifest.json").Open(), Encoding.UTF8)) entries = (new JavaScriptSerializer()).Deserialize<List<Entry>>(reader.ReadToEnd());
+                using (var reader = new StreamReader(zip.GetEntry("package-manifest.json").Open(), Encoding.UTF8)) entries = new JavaScriptSerializer().Deserialize<List<Entry>>(reader.ReadToEnd());
                 // The archive must hold exactly the manifest plus one entry per listed file, so an
                 // extra or missing entry fails here before anything is written.
                 if (entries == null || entries.Count < 4 || zip.Entries.Count != entries.Count + 1) throw new InvalidDataException("安装包清单不完整。");
@@ -153,7 +153,7 @@ internal static class Setup {
                     }
                     // The backup path and file list are saved so a later uninstall knows exactly
                     // which files this install placed.
-                    string info = (new JavaScriptSerializer()).Serialize(new { version = 76, directory = root, backup = backup, files = entries });
+                    string info = new JavaScriptSerializer().Serialize(new { version = 76, directory = root, backup = backup, files = entries });
                     File.WriteAllText(Safe(root, "install-info.json"), info, Utf8);
                     File.WriteAllText(LogPath, "OK " + root, Utf8);
                     progress(100, "安装完成");
@@ -192,7 +192,7 @@ internal static class Setup {
     private static void Uninstall(string directory) {
         string root = Root(directory); CheckRunning(root); string infoPath = Safe(root, "install-info.json");
         if (!File.Exists(infoPath)) throw new InvalidOperationException("此目录没有安装记录，已停止卸载。");
-        var info = (new JavaScriptSerializer()).Deserialize<InstallInfo>(File.ReadAllText(infoPath, Encoding.UTF8));
+        var info = new JavaScriptSerializer().Deserialize<InstallInfo>(File.ReadAllText(infoPath, Encoding.UTF8));
         // The record must name this same directory, so a copied install-info.json cannot drive
         // deletions in another folder.
         if (info == null || !string.Equals(Root(info.directory), root, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("安装记录不匹配。");
